@@ -1,0 +1,68 @@
+using System;
+using System.Net.NetworkInformation;
+using System.Management;
+using System.Text.Json;
+using Microsoft.Win32;
+
+namespace PQCvpn
+{
+    /// <summary>
+    /// Device information collector for registration
+    /// </summary>
+    public static class DeviceInfo
+    {
+        public static string DeviceName => Environment.MachineName;
+        
+        public static string LocalIPAddress
+        {
+            get
+            {
+                try
+                {
+                    // Returns the first IPv4 address of the host that is not loopback; IPv6
+                    // addresses are skipped.
+                    var host = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
+                    foreach (var ip in host.AddressList)
+                    {
+                        if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                        {
+                            if (!System.Net.IPAddress.IsLoopback(ip))
+                                return ip.ToString();
+                        }
+                    }
+                    return "0.0.0.0";
+                }
+                catch { return "0.0.0.0"; }
+            }
+        }
+
+        public static string Platform => "windows";
+        
+        public static string UserAgent => "PQCvpn-Windows/3.0";
+        
+        public static string IanaTimezone
+        {
+            get
+            {
+                try
+                {
+                    var tz = TimeZoneInfo.Local;
+                    var id = tz.Id;
+                    String? ianaId;
+                    // Windows ids such as "W. Europe Standard Time" are turned into IANA ids like
+                    // "Europe/Berlin" when a mapping exists. Otherwise the raw Windows id is
+                    // returned, and "UTC" is returned on error.
+                    if (TimeZoneInfo.TryConvertWindowsIdToIanaId(id, out ianaId))
+                    {
+                        return ianaId;
+                    }
+                    return id;
+                }
+                catch
+                {
+                    return "UTC";
+                }
+            }
+        }
+    }
+}
