@@ -5,6 +5,15 @@ using System.Threading.Tasks;
 namespace PQCvpn
 {
     /// <summary>
+    /// One VPN server region; the window shows Name and connects to Ipv4.
+    /// </summary>
+    public class Region
+    {
+        public string Name { get; set; } = string.Empty;
+        public string Ipv4 { get; set; } = string.Empty;
+    }
+
+    /// <summary>
     /// Fetches the server region list and reports the outcome only through events, so callers must
     /// subscribe before calling FetchRegionsAsync. Exactly one of RegionsLoaded or ErrorOccurred
     /// fires per call.

@@ -36,6 +36,38 @@ namespace PQCvpn
             }
         }
 
+        /// <summary>
+        /// The machine's UUID from WMI, else the registry's MachineGuid, else one fixed value, so
+        /// that register and verify always send the same id.
+        /// </summary>
+        public static string HardwareUUID
+        {
+            get
+            {
+                try
+                {
+                    using var searcher = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct");
+                    foreach (var obj in searcher.Get())
+                    {
+                        var uuid = obj["UUID"]?.ToString();
+                        if (!string.IsNullOrEmpty(uuid))
+                            return uuid;
+                    }
+                }
+                catch { }
+
+                try
+                {
+                    using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+                    if (key?.GetValue("MachineGuid") is string machineGuid && !string.IsNullOrEmpty(machineGuid))
+                        return machineGuid;
+                }
+                catch { }
+
+                return "00000000-0000-0000-0000-000000000000";
+            }
+        }
+
         public static string Platform => "windows";
         
         public static string UserAgent => "PQCvpn-Windows/3.0";

@@ -10,6 +10,18 @@ using System.Text.Json;
 namespace PQCvpn
 {
     /// <summary>
+    /// HTTP method written into the request line
+    /// </summary>
+    public enum HttpMethod
+    {
+        GET,
+        POST,
+        PUT,
+        DELETE,
+        PATCH
+    }
+
+    /// <summary>
     /// Quantum-Safe API Response
     /// </summary>
     public class APIResponse
@@ -71,10 +83,11 @@ namespace PQCvpn
     {
         /// <summary>
         /// These defaults are used when the client is built without a config; the three file names
-        /// must match those accepted by GetPKIFilePath.
+        /// must match those accepted by GetPKIFilePath. PQCVPN_API_HOST and PQCVPN_API_PORT point
+        /// Host and Port elsewhere.
         /// </summary>
-        public string Host { get; set; } = "vpn-api.example";
-        public string Port { get; set; } = "443";
+        public string Host { get; set; } = Environment.GetEnvironmentVariable("PQCVPN_API_HOST") ?? "vpn-api.example";
+        public string Port { get; set; } = Environment.GetEnvironmentVariable("PQCVPN_API_PORT") ?? "443";
         public string ClientCert { get; set; } = "restgw_client_full_chain.crt";
         public string ClientKey { get; set; } = "restgw_client.key";
         public string CaChain { get; set; } = "restgw-ca-chain.crt";
