@@ -3,7 +3,8 @@
 // HTTPS with the stand-in PKI (stubs/pki), a client certificate from the stand-in CA required;
 // one plain HTTP port serves only GET /ip.
 // Options: --https-port, --http-port, --outbox, --token-lifetime (seconds, may be fractional),
-// --bytes-limit and --time-limit (the plan's daily limits).
+// --bytes-limit and --time-limit (the plan's daily limits), --cert-days (signed VPN certificates'
+// lifetime, may be fractional).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -18,6 +19,7 @@ var outbox = options["outbox"] ?? Path.Combine(Path.GetTempPath(), "pqcvpn-outbo
 var tokenLifetime = options.GetValue("token-lifetime", 3600.0);
 var bytesLimit = options.GetValue("bytes-limit", 1L << 30);
 var timeLimit = options.GetValue("time-limit", 86400L);
+var certDays = options.GetValue("cert-days", 365.0);
 
 var pki = Path.Combine(AppContext.BaseDirectory, "pki");
 var ca = X509Certificate2.CreateFromPemFile(Path.Combine(pki, "ca.crt"), Path.Combine(pki, "ca.key"));
@@ -103,6 +105,28 @@ app.MapPost("/v1/oauth/token", (JsonElement body) =>
         var session = sessions.FirstOrDefault(s => s.RefreshToken == refreshToken);
         return session == null ? Error(401, "Invalid refresh token") : Json(IssueTokens(session));
     }
+});
+
+app.MapPost("/v1/sign-vpn-csr", (HttpRequest request, JsonElement body) =>
+{
+    if (UserOf(request) == null)
+        return Error(401, "Unauthorized");
+
+    CertificateRequest csr;
+    try
+    {
+        // Loading checks the request's own signature.
+        csr = CertificateRequest.LoadSigningRequestPem(Str(body, "csr") ?? string.Empty, HashAlgorithmName.SHA256);
+    }
+    catch (Exception ex) when (ex is CryptographicException or ArgumentException)
+    {
+        return Error(400, "Invalid CSR: " + ex.Message);
+    }
+
+    var serial = RandomNumberGenerator.GetBytes(16);
+    serial[0] &= 0x7F;
+    using var signed = csr.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(certDays), serial);
+    return Json(new { status = "SUCCESS", certificate = signed.ExportCertificatePem(), ca_certificate = ca.ExportCertificatePem() });
 });
 
 app.MapGet("/v1/vpn/servers", () => Results.Text(regionsJson, "application/json"));
