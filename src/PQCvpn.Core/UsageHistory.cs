@@ -82,7 +82,7 @@ namespace PQCvpn
         /// Divides by 1024 until under 1024 or at TB, the last unit, so huge values stay in TB.
         /// Example: 1536 bytes gives 1.50 KB.
         /// </summary>
-        private static string FormatBytes(long bytes)
+        internal static string FormatBytes(long bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB", "TB" };
             double len = bytes;

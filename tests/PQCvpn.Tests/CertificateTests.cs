@@ -26,7 +26,7 @@ public class CertificateTests
         Assert.Equal($"CN={Environment.MachineName}", certificate.Subject);
 
         // At the next start only the saved expiry is there; it is saved asynchronously.
-        await ServiceClientTests.Eventually(() => new VPNCertificateManager().IsCertificateValid ? true : (bool?)null);
+        await StandInService.Until(() => new VPNCertificateManager().IsCertificateValid);
 
         certManager.ClearStoredCertificate();
         Assert.False(certManager.HasStoredCertificate);

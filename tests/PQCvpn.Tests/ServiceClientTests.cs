@@ -116,8 +116,8 @@ public class ServiceClientTests
 
         Assert.Equal(100000 - 1500, usage.BytesRemaining);
         Assert.False(usage.IsSessionActive);
-        var plan = await Eventually(() => UsageHistoryManager.Shared.LoadPlanInfo());
-        Assert.Equal(("Free", "free", false, 100000L, 3600L), plan);
+        await StandInService.Until(() => UsageHistoryManager.Shared.LoadPlanInfo() != null);
+        Assert.Equal(("Free", "free", false, 100000L, 3600L), UsageHistoryManager.Shared.LoadPlanInfo());
     }
 
     [Fact]
@@ -146,15 +146,5 @@ public class ServiceClientTests
 
         Assert.Equal(new[] { "127.0.0.1", "" }, fetched);
         Assert.Equal("", publicIP.PublicIP);
-    }
-
-    internal static async Task<T> Eventually<T>(Func<T?> read) where T : struct
-    {
-        for (var i = 0; i < 50; i++, await Task.Delay(100))
-        {
-            if (read() is T value)
-                return value;
-        }
-        throw new TimeoutException();
     }
 }

@@ -67,6 +67,16 @@ public sealed class StandInService : IDisposable
         return auth;
     }
 
+    /// <summary>Waits up to 15 seconds for a condition that other threads make true.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(15); !condition(); await Task.Delay(100))
+        {
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException();
+        }
+    }
+
     public void Dispose()
     {
         _process.Kill(entireProcessTree: true);
