@@ -533,10 +533,11 @@ namespace PQCvpn
                         var expiresIn = 7776000;
                         if (json.TryGetValue("expires_in", out var expiresInObj) && expiresInObj is System.Text.Json.JsonElement expiresInElement)
                         {
-                            // Unlike verification, only whole-number expires_in values are read
-                            // here. A fractional value keeps the 90-day default.
+                            // As in verification, a fractional expires_in is truncated.
                             if (expiresInElement.TryGetInt32(out var expiresInVal))
                                 expiresIn = expiresInVal;
+                            else if (expiresInElement.TryGetDouble(out var expiresInDouble))
+                                expiresIn = (int)expiresInDouble;
                         }
                         // The server returns a new refresh token, and it replaces the old one.
                         SaveTokens(accessToken, refreshToken, expiresIn);

@@ -428,8 +428,8 @@ namespace PQCvpn
                     order++;
                     len /= 1024;
                 }
-                // Unlike FormatBytes this rounds, so 1023.999 KB shows as 1024.00 KB.
-                return order == 0 ? $"{(int)len} {sizes[order]}" : $"{len:F2} {sizes[order]}";
+                // Truncates like FormatBytes, so 1023.999 KB shows as 1023.99 KB.
+                return order == 0 ? $"{(int)len} {sizes[order]}" : $"{Math.Truncate(len * 100) / 100:F2} {sizes[order]}";
             }
         }
 

@@ -159,6 +159,7 @@ Last updated: January 2026";
 
             try
             {
+                await pqcAPIClient.HealthCheckAsync();
                 vpnManager.AddLog("PQC mTLS connection successful!");
             }
             catch (Exception ex)
@@ -458,7 +459,7 @@ Last updated: January 2026";
                 {
                     ShowPasscodeValidation("Failed to get access token");
                     LoginButton.IsEnabled = true;
-                    LoginButton.Content = "Login";
+                    LoginButton.Content = "Verify passcode";
                     return;
                 }
 

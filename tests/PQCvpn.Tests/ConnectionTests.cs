@@ -101,4 +101,17 @@ public class ConnectionTests
         await StandInService.Until(() => vpnManager.Status == "Error" && statuses.Count == 4);
         Assert.False(vpnManager.IsConnected);
     }
+
+    [Fact]
+    public async Task TotalUsageJustUnderOneMegabyteStaysInKilobytes()
+    {
+        history.ClearAllRecords();
+        history.StartSession();
+        await Task.Delay(1100);
+        history.EndSession(1048575, 0);
+
+        await StandInService.Until(() => history.Records.Count == 1);
+        Assert.Equal("1023.99 KB", history.FormattedTotalUsage);
+        history.ClearAllRecords();
+    }
 }

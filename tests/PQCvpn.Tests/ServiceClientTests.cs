@@ -49,6 +49,19 @@ public class ServiceClientTests
     }
 
     [Fact]
+    public async Task FractionalTokenLifetimeIsKeptAfterRefresh()
+    {
+        using var service = new StandInService("--token-lifetime", "1.5");
+        var auth = await service.LoginAsync();
+
+        var first = await auth.GetValidAccessTokenAsync();
+        var second = await auth.GetValidAccessTokenAsync();
+
+        Assert.False(auth.IsTokenValid);
+        Assert.NotEqual(first, second);
+    }
+
+    [Fact]
     public async Task RefusedRefreshLogsOut()
     {
         AuthManager auth;
