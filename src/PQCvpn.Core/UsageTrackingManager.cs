@@ -59,6 +59,7 @@ namespace PQCvpn
         private long _lastReportedBytesOut;
         private long _lastSyncedBytesIn;  // Bytes already accounted in server's remainingBytes
         private long _lastSyncedBytesOut;
+        private long _lastSyncedTimeSeconds;  // Session time already accounted in server's remaining time
         private bool _showDisconnectWarning;
         private int _disconnectCountdown;
         private Timer _reportTimer;
@@ -188,7 +189,7 @@ namespace PQCvpn
         /// </summary>
         public string FormattedBytesRemaining => FormatBytes(EffectiveBytesRemaining);
 
-        public string FormattedTimeRemaining => FormatTime(TimeRemainingSeconds - SessionTimeSeconds);
+        public string FormattedTimeRemaining => FormatTime(TimeRemainingSeconds - (SessionTimeSeconds - _lastSyncedTimeSeconds));
 
         public string TimeUntilReset
         {
@@ -377,6 +378,7 @@ namespace PQCvpn
             _lastReportedBytesOut = 0;
             _lastSyncedBytesIn = 0;
             _lastSyncedBytesOut = 0;
+            _lastSyncedTimeSeconds = 0;
             IsSessionActive = true;
             ShowDisconnectWarning = false;
             DisconnectCountdown = 0;
@@ -493,6 +495,7 @@ namespace PQCvpn
             _sessionStartTime = null;
             _lastSyncedBytesIn = 0;
             _lastSyncedBytesOut = 0;
+            _lastSyncedTimeSeconds = 0;
             
             OnPropertyChanged(nameof(FormattedBytesRemaining));
             OnPropertyChanged(nameof(FormattedTimeRemaining));
@@ -551,12 +554,13 @@ namespace PQCvpn
                 Log($"  - time_used: {FormatTime(data.Usage.TimeUsedSeconds)}");
                 Log($"  - time_remaining: {FormatTime(data.Usage.TimeRemainingSeconds)}");
                 
-                // Track that server has now accounted for bytes up to current session values
-                // This prevents double-counting in EffectiveBytesRemaining calculation
+                // Track that server has now accounted for bytes and time up to current session values
+                // This prevents double-counting in EffectiveBytesRemaining and the time remaining
                 if (IsSessionActive)
                 {
                     _lastSyncedBytesIn = SessionBytesIn;
                     _lastSyncedBytesOut = SessionBytesOut;
+                    _lastSyncedTimeSeconds = SessionTimeSeconds;
                     Log($"[Current API] Synced session bytes: in={FormatBytes(_lastSyncedBytesIn)}, out={FormatBytes(_lastSyncedBytesOut)}");
                 }
             }
@@ -663,8 +667,9 @@ namespace PQCvpn
             // Check bytes: server's remaining minus session usage since last sync
             var currentBytesRemaining = BytesRemaining - deltaBytes;
 
-            // Check time: server's remaining minus seconds used this session
-            var currentTimeRemaining = TimeRemainingSeconds - SessionTimeSeconds;
+            // Check time: server's remaining minus session seconds since last sync
+            var deltaTimeSeconds = SessionTimeSeconds - _lastSyncedTimeSeconds;
+            var currentTimeRemaining = TimeRemainingSeconds - deltaTimeSeconds;
 
             // Show warnings before disconnect
             if (currentTimeRemaining <= 30 && currentTimeRemaining > 0)
@@ -677,7 +682,7 @@ namespace PQCvpn
                     Log($"[Limit Warning] Time limit approaching:");
                     Log($"  - report_id: {CurrentReportId}");
                     Log($"  - time_remaining (from server): {FormatTime(TimeRemainingSeconds)}");
-                    Log($"  - session_time: {FormatTime(SessionTimeSeconds)}");
+                    Log($"  - delta_time (since last sync): {FormatTime(deltaTimeSeconds)}");
                     Log($"  - current_time_remaining: {FormatTime(currentTimeRemaining)}");
                 }
                 // Inside this branch the value is 1 to 30 seconds.
@@ -730,7 +735,7 @@ namespace PQCvpn
                 Log($"  - time_limit: {FormatTime(TimeLimitSeconds)}");
                 Log($"  - time_remaining (from server): {FormatTime(TimeRemainingSeconds)}");
                 Log($"  - session_time: {FormatTime(SessionTimeSeconds)}");
-                Log($"  - current_time_remaining = {FormatTime(TimeRemainingSeconds)} - {FormatTime(SessionTimeSeconds)} = {FormatTime(currentTimeRemaining)}");
+                Log($"  - current_time_remaining = {FormatTime(TimeRemainingSeconds)} - {FormatTime(deltaTimeSeconds)} = {FormatTime(currentTimeRemaining)}");
 
                 // Trigger disconnect
                 OnDisconnectRequired?.Invoke();

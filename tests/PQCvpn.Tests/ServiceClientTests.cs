@@ -134,6 +134,28 @@ public class ServiceClientTests
     }
 
     [Fact]
+    public async Task TimeCountedByTheServiceIsNotSubtractedAgain()
+    {
+        using var service = new StandInService("--time-limit", "600");
+        var auth = await service.LoginAsync();
+        var token = (await auth.GetValidAccessTokenAsync())!;
+        var usage = UsageTrackingManager.Shared;
+        Assert.True((await usage.FetchCurrentUsageAsync(token)).Success);
+        usage.StartSession(token);
+        await StandInService.Until(() => usage.SessionTimeSeconds >= 3);
+
+        // The periodic report's own calls, without waiting for its 60 s timer.
+        Assert.True((await usage.ReportUsageAsync(token)).Success);
+        Assert.True((await usage.FetchCurrentUsageAsync(token)).Success);
+        var remaining = usage.TimeRemainingSeconds;
+        var shown = usage.FormattedTimeRemaining;
+        await usage.EndSessionAsync(token);
+
+        Assert.True(remaining < 600);
+        Assert.Contains(shown, new[] { remaining, remaining - 1 }.Select(r => $"{r / 60}m {r % 60}s"));
+    }
+
+    [Fact]
     public async Task UsageCallsWithoutLiveTokenFail()
     {
         using var service = new StandInService();
