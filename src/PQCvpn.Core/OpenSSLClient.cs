@@ -278,9 +278,9 @@ namespace PQCvpn
         /// </summary>
         public APIResponse Call(HttpMethod method, string path, object? body = null, Dictionary<string, string>? headers = null)
         {
-            // This blocks until the async call finishes; the request itself runs on the thread
-            // pool via Task.Run.
-            return CallAsync(method, path, body, headers).GetAwaiter().GetResult();
+            // This blocks until the async call finishes. The call runs on the thread pool, so its
+            // awaits never wait for the caller's blocked (UI) thread.
+            return Task.Run(() => CallAsync(method, path, body, headers)).GetAwaiter().GetResult();
         }
         
         // HTTP Method Helpers (Generic)
@@ -448,6 +448,10 @@ namespace PQCvpn
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
+                    // The body's Content-Length counts UTF-8 bytes, so both ends of the exchange
+                    // are UTF-8 rather than the console's code page.
+                    StandardInputEncoding = new UTF8Encoding(false),
+                    StandardOutputEncoding = new UTF8Encoding(false),
                     WorkingDirectory = pqcvpnBinDir
                 };
                 
@@ -577,35 +581,32 @@ namespace PQCvpn
         /// </summary>
         private string DecodeChunkedBody(string body)
         {
-            // Split by \r\n to get chunks
-            var lines = body.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            
-            var decodedBody = new List<string>();
-            foreach (var line in lines)
+            // Each chunk is a line with its size in hex (any ";extension" after it is ignored),
+            // that many bytes of data and a line break; a size of zero ends the body. Sizes count
+            // bytes, so the chunks are read from the body's UTF-8 bytes.
+            var bytes = Encoding.UTF8.GetBytes(body);
+            var decodedBody = new List<byte>();
+            var position = 0;
+            while (position < bytes.Length)
             {
-                var trimmed = line.Trim();
-                if (string.IsNullOrEmpty(trimmed))
+                var lineEnd = Array.IndexOf(bytes, (byte)'\n', position);
+                if (lineEnd < 0)
                 {
-                    continue;
+                    break;
                 }
                 
-                // Skip chunk size parsing - just collect data lines
-                // Chunk size is typically 6-8 hex chars followed by semicolon or newline
-                if (trimmed.Length <= 8)
+                var sizeText = Encoding.ASCII.GetString(bytes, position, lineEnd - position).Split(';')[0].Trim();
+                if (!int.TryParse(sizeText, System.Globalization.NumberStyles.HexNumber, null, out var size) || size == 0)
                 {
-                    if (trimmed.All(c => Uri.IsHexDigit(c)))
-                    {
-                        // Likely a chunk size line, skip it
-                        continue;
-                    }
+                    break;
                 }
                 
-                decodedBody.Add(line);
+                position = lineEnd + 1;
+                decodedBody.AddRange(bytes.Skip(position).Take(size));
+                position += size + 2;
             }
             
-            // The remaining lines are joined with no separator, since their line breaks were
-            // removed by the split.
-            return string.Join("", decodedBody);
+            return Encoding.UTF8.GetString(decodedBody.ToArray());
         }
         
         /// <summary>

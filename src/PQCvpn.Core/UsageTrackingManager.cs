@@ -417,8 +417,8 @@ namespace PQCvpn
         /// </summary>
         public void ResetSessionValues()
         {
-            // Unlike EndSessionAsync, this sends no final report and leaves CurrentReportId, the
-            // access token and the synced counters as they were.
+            // Unlike EndSessionAsync, this sends no final report and leaves CurrentReportId and the
+            // access token as they were.
             _reportTimer?.Dispose();
             _reportTimer = null;
             _countdownTimer?.Dispose();
@@ -428,6 +428,9 @@ namespace PQCvpn
             SessionBytesOut = 0;
             SessionTimeSeconds = 0;
             _sessionStartTime = null;
+            _lastSyncedBytesIn = 0;
+            _lastSyncedBytesOut = 0;
+            _lastSyncedTimeSeconds = 0;
             IsSessionActive = false;
             ShowDisconnectWarning = false;
             DisconnectCountdown = 0;

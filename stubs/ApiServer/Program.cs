@@ -129,7 +129,12 @@ app.MapPost("/v1/sign-vpn-csr", (HttpRequest request, JsonElement body) =>
     return Json(new { status = "SUCCESS", certificate = signed.ExportCertificatePem(), ca_certificate = ca.ExportCertificatePem() });
 });
 
-app.MapGet("/v1/vpn/servers", () => Results.Text(regionsJson, "application/json"));
+// The region list is written without a Content-Length, so it goes out chunked.
+app.MapGet("/v1/vpn/servers", (HttpResponse response) =>
+{
+    response.ContentType = "application/json";
+    return response.WriteAsync(regionsJson);
+});
 
 app.MapGet("/v1/usage/limits", (HttpRequest request) => UserOf(request) == null
     ? Error(401, "Unauthorized")
@@ -220,7 +225,7 @@ static string? Str(JsonElement body, string name) =>
 static long Num(JsonElement body, string name) =>
     body.TryGetProperty(name, out var value) && value.TryGetInt64(out var number) ? number : 0;
 
-// Answers carry a Content-Length, so the client reads them without chunked decoding.
+// Answers carry a Content-Length.
 static IResult Json(object value, int status = 200) =>
     Results.Text(JsonSerializer.Serialize(value), "application/json", null, status);
 

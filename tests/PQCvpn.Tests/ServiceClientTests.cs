@@ -98,6 +98,39 @@ public class ServiceClientTests
     }
 
     [Fact]
+    public async Task ChunkedAnswerIsDecodedWhole()
+    {
+        using var service = new StandInService();
+
+        var response = await new PQCAPIClient().GetAsync("/v1/vpn/servers");
+
+        Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "regions.json")), response.Body);
+    }
+
+    [Fact]
+    public void SyncCallFromTheUIThreadReturns()
+    {
+        using var service = new StandInService();
+        APIResponse? response = null;
+        var uiThread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUIContext());
+            response = new PQCAPIClient().HealthCheck();
+        }) { IsBackground = true };
+
+        uiThread.Start();
+
+        Assert.True(uiThread.Join(TimeSpan.FromSeconds(30)));
+        Assert.Equal(200, response?.StatusCode);
+    }
+
+    /// <summary>A UI thread's context while the thread waits in a sync call: what is posted to it never runs.</summary>
+    private sealed class BlockedUIContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) { }
+    }
+
+    [Fact]
     public async Task RegionErrorWhenServiceUnreachable()
     {
         var regionService = new RegionService();
