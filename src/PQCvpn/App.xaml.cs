@@ -170,10 +170,11 @@ namespace PQCvpn
                         }
                         catch { }
                         
-                        // Only kill if path contains 'pqcvpn\\sbin' or process path is null
+                        // Only kill if path contains 'pqcvpn\\sbin' in any case, as Windows paths
+                        // are, or process path is null
                         if (processPath == null || 
-                            processPath.Contains("pqcvpn\\sbin") || 
-                            processPath.Contains("pqcvpn/sbin"))
+                            processPath.Contains("pqcvpn\\sbin", StringComparison.OrdinalIgnoreCase) || 
+                            processPath.Contains("pqcvpn/sbin", StringComparison.OrdinalIgnoreCase))
                         {
                             proc.Kill();
                             // Waits up to 2 seconds per process so helpers are gone before the app

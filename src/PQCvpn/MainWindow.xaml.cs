@@ -91,7 +91,7 @@ Last updated: January 2026";
             // This is a single delegate rather than an event, so assigning it replaces any earlier
             // subscriber. Only one window at a time can act on a required disconnect.
             usageTrackingManager.OnDisconnectRequired = OnDisconnectRequired;
-            usageTrackingManager.LogAdded += (msg) => vpnManager.AddLog(msg);
+            usageTrackingManager.LogAdded += OnUsageTrackingLogAdded;
 
             // Set up callback for VPNManager to get valid access token (with auto-refresh)
             vpnManager.GetAccessToken = async () => await authManager.GetValidAccessTokenAsync();
@@ -1113,6 +1113,11 @@ Last updated: January 2026";
             });
         }
 
+        private void OnUsageTrackingLogAdded(string msg)
+        {
+            vpnManager.AddLog(msg);
+        }
+
         private void OnDisconnectRequired()
         {
             Dispatcher.Invoke(() =>
@@ -1191,13 +1196,13 @@ Last updated: January 2026";
         {
             string displayText = usageTrackingManager.FormattedBytesRemaining;
 
-            // A non-positive remainder, or no formatted text, shows "--". The "0 B" branch is
-            // reached only when the text is empty but bytes are still positive.
+            // A non-positive remainder shows "0 B". The "--" branch is reached only when the text
+            // is empty but bytes are still positive.
             if (string.IsNullOrEmpty(displayText) || usageTrackingManager.BytesRemaining <= 0)
             {
                 displayText = usageTrackingManager.BytesRemaining > 0
-                    ? "0 B"
-                    : "--";
+                    ? "--"
+                    : "0 B";
             }
 
             // Update usage limits display (in login panel)
@@ -1322,6 +1327,7 @@ Last updated: January 2026";
                 // UsageTrackingManager.Shared outlives this window. Leaving the handler attached
                 // would keep the window reachable and keep it receiving updates.
                 usageTrackingManager.PropertyChanged -= OnUsageTrackingPropertyChanged;
+                usageTrackingManager.LogAdded -= OnUsageTrackingLogAdded;
                 // This is cleared so the shared tracking manager holds no callback into a closed
                 // window. Otherwise a later limit hit would Dispatcher.Invoke onto a window that
                 // no longer exists.
