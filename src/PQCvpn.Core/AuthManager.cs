@@ -112,10 +112,10 @@ namespace PQCvpn
                 _accessToken = key.GetValue(AccessTokenKey) as string;
                 _refreshToken = key.GetValue(RefreshTokenKey) as string;
 
-                var expiresAtStr = key.GetValue(TokenExpiresAtKey);
+                var expiresAtValue = key.GetValue(TokenExpiresAtKey);
                 // Expiry is stored as a QWORD of UTC ticks (see SaveTokens). Any other stored type
                 // leaves _tokenExpiresAt null, so IsTokenValid stays false.
-                if (expiresAtStr is long ticks)
+                if (expiresAtValue is long ticks)
                 {
                     _tokenExpiresAt = new DateTime(ticks, DateTimeKind.Utc);
                 }
@@ -272,8 +272,8 @@ namespace PQCvpn
                     var json = response.Json;
                     if (json.TryGetValue("status", out var status) && status?.ToString() == "SUCCESS")
                     {
-                        var id = json.TryGetValue("id", out var extracted) ? extracted?.ToString() : null;
-                        var regEmail = json.TryGetValue("email", out var retrievedEmail) ? retrievedEmail?.ToString() : null;
+                        var id = json.TryGetValue("id", out var idObj) ? idObj?.ToString() : null;
+                        var regEmail = json.TryGetValue("email", out var emailObj) ? emailObj?.ToString() : null;
                         
                         // A SUCCESS status without both id and email is treated as a failure and
                         // falls through to the message lookup below.
