@@ -78,13 +78,11 @@ namespace PQCvpn
             {
                 try
                 {
-                    var tz = TimeZoneInfo.Local;
-                    var id = tz.Id;
-                    String? ianaId;
+                    var id = TimeZoneInfo.Local.Id;
                     // Windows ids such as "W. Europe Standard Time" are turned into IANA ids like
                     // "Europe/Berlin" when a mapping exists. Otherwise the raw Windows id is
                     // returned, and "UTC" is returned on error.
-                    if (TimeZoneInfo.TryConvertWindowsIdToIanaId(id, out ianaId))
+                    if (TimeZoneInfo.TryConvertWindowsIdToIanaId(id, out var ianaId))
                     {
                         return ianaId;
                     }

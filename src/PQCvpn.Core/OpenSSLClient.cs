@@ -396,7 +396,7 @@ namespace PQCvpn
             httpRequest.Append($"{method} {path} HTTP/1.1\r\n");
             httpRequest.Append($"Host: {_config.Host}\r\n");
             httpRequest.Append("Connection: close\r\n");
-            httpRequest.Append("User-Agent: PQCvpn-Windows/3.0\r\n");
+            httpRequest.Append($"User-Agent: {DeviceInfo.UserAgent}\r\n");
             httpRequest.Append("Accept: application/json\r\n");
             
             // Add custom headers
@@ -460,11 +460,10 @@ namespace PQCvpn
                 startInfo.EnvironmentVariables["OPENSSL_MODULES"] = Path.Combine(PQCVPNDir, "lib", "ossl-modules");
                 
                 // Add PQC OpenSSL to PATH
-                var pqcvpnBin = Path.Combine(PQCVPNDir, "bin");
                 var currentPath = startInfo.EnvironmentVariables["PATH"] ?? string.Empty;
                 // The bundled bin folder goes first on PATH so its libraries are found before any
                 // others on the machine.
-                startInfo.EnvironmentVariables["PATH"] = pqcvpnBin + ";" + currentPath;
+                startInfo.EnvironmentVariables["PATH"] = pqcvpnBinDir + ";" + currentPath;
                 
                 using var process = new Process { StartInfo = startInfo };
                 process.Start();

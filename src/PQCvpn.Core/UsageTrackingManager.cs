@@ -66,7 +66,7 @@ namespace PQCvpn
         private Timer _countdownTimer;
         private string _currentAccessToken;
 
-        private readonly PQCAPIClient _apiClient = new PQCAPIClient(null);
+        private readonly PQCAPIClient _apiClient = new PQCAPIClient();
 
         // Events
         public event PropertyChangedEventHandler PropertyChanged;

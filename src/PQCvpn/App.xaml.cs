@@ -78,10 +78,9 @@ namespace PQCvpn
             Log("OnStartup called");
             
             // Single instance check
-            bool createdNew;
             // The named mutex is requested with initial ownership; createdNew is false when
             // another process already holds the name, which marks this one as a second instance.
-            _mutex = new Mutex(true, MutexName, out createdNew);
+            _mutex = new Mutex(true, MutexName, out var createdNew);
             
             // A second instance hands focus to the first and exits without creating a window or
             // touching pqcvpn processes.
